@@ -53,7 +53,7 @@ namespace LormeDor.Front.Plugin.Delivery {
 		/// </summary>
 		private void HandlerDeliveryOrderUpdate(EntityChangedEventArgs<IDeliveryOrder> deliveryOrder) {
 			try {
-				ICredentials cr = PluginContext.Operations.AuthenticateByPin("YOUR_PIN");
+				ICredentials cr = PluginContext.Operations.GetCredentials();
 				var order = PluginContext.Operations.GetOrderById(deliveryOrder.Entity.Id);
 				var tipItem = deliveryOrder
 					.Entity
@@ -219,7 +219,7 @@ namespace LormeDor.Front.Plugin.Delivery {
 						TipTypeId = SettingsDelivery.Default.TipTypeId
 					};
                     rawComment = string.Join(" ",comments.ToArray());
-					var cr = PluginContext.Operations.AuthenticateByPin("YOUR_PIN");
+					var cr = PluginContext.Operations.GetCredentials();
 					AddTipsToOrder(currentOrder, tip, cr);
 
 					PluginContext.Log.Info("rawComment: " + rawComment);

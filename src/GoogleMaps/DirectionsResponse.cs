@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Resto.Front.Api;
 using Resto.Front.Api.Editors;
-using Resto.Front.Api.UI;
 
 namespace LormeDor.Front.Plugin.Delivery.GoogleMaps
 {
@@ -15,6 +14,17 @@ namespace LormeDor.Front.Plugin.Delivery.GoogleMaps
         public IList<GeocodedWaypoint> geocoded_waypoints { get; set; }
         public IList<Route> routes { get; set; }
         public string status { get; set; }
+    }
+
+    public class Route
+    {
+        public IList<Leg> legs { get; set; }
+    }
+
+    public class Leg
+    {
+        public Distance distance { get; set; }
+        public Duration duration { get; set; }
     }
 
     public class GeocodedWaypoint
