@@ -206,18 +206,21 @@ namespace LormeDor.Front.Plugin.Delivery {
 
                     // The tip is taken from the first space-separated word in the comment that
                     // contains "$". For example, "call $5.50 door" gives 5.50. A comment with no
-                    // "$" word throws, and a word such as "$5," fails to parse.
+                    // "$" word has no tip, and a word such as "$5," fails to parse.
                     List<string> comments = rawComment.Split(new string[]{ " " }, StringSplitOptions.None).ToList();
-                    decimal sumTips = decimal.Parse(comments.FirstOrDefault(r => r.Contains("$")).Replace("$", ""), CultureInfo.InvariantCulture);                    
                     var index = comments.IndexOf(comments.FirstOrDefault(r => r.Contains("$")));
-                    // Marks the tip word so that later runs, and the check in
-                    // HandlerDeliveryOrderUpdate, can tell the tip has already been handled.
-                    comments[index]+= " add on Delivery";
+                    Tip tip = null;
+                    if (index >= 0) {
+                        decimal sumTips = decimal.Parse(comments.FirstOrDefault(r => r.Contains("$")).Replace("$", ""), CultureInfo.InvariantCulture);                    
+                        // Marks the tip word so that later runs, and the check in
+                        // HandlerDeliveryOrderUpdate, can tell the tip has already been handled.
+                        comments[index]+= " add on Delivery";
                     
-					Tip tip = new Tip {
-						Sum = sumTips,
-						TipTypeId = SettingsDelivery.Default.TipTypeId
-					};
+						tip = new Tip {
+							Sum = sumTips,
+							TipTypeId = SettingsDelivery.Default.TipTypeId
+						};
+                    }
                     rawComment = string.Join(" ",comments.ToArray());
 					var cr = PluginContext.Operations.GetCredentials();
 					AddTipsToOrder(currentOrder, tip, cr);

@@ -81,8 +81,8 @@ namespace LormeDor.Front.Plugin.Delivery.GoogleMaps
         }
 
         /// <summary>
-        /// Unlike TryGetDirectionsInfo this throws: WebException on transport errors, and other
-        /// exceptions for an empty result list or an empty body.
+        /// Returns null for an empty result list. Unlike TryGetDirectionsInfo this throws:
+        /// WebException on transport errors, and other exceptions for an empty body.
         /// </summary>
         public Location GetCoordinates(string adress)
         {
@@ -108,7 +108,7 @@ namespace LormeDor.Front.Plugin.Delivery.GoogleMaps
                     var parsedResponse = JsonConvert.DeserializeObject<GeoCoderResponse>(result);
                     PluginContext.Log.Info(result ?? "");
 
-                    return parsedResponse.Results.First().Geometry.Location;
+                    return parsedResponse.Results.FirstOrDefault()?.Geometry.Location;
                 }
             }
             catch (WebException ex)
