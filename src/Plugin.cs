@@ -211,7 +211,7 @@ namespace LormeDor.Front.Plugin.Delivery {
                     var index = comments.IndexOf(comments.FirstOrDefault(r => r.Contains("$")));
                     Tip tip = null;
                     if (index >= 0) {
-                        decimal sumTips = decimal.Parse(comments.FirstOrDefault(r => r.Contains("$")).Replace("$", ""), CultureInfo.InvariantCulture);                    
+                        decimal sumTips = decimal.Parse(comments[index].Replace("$", ""), CultureInfo.InvariantCulture);                    
                         // Marks the tip word so that later runs, and the check in
                         // HandlerDeliveryOrderUpdate, can tell the tip has already been handled.
                         comments[index]+= " add on Delivery";
