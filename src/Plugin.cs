@@ -206,12 +206,11 @@ namespace LormeDor.Front.Plugin.Delivery {
 
                     // The tip is taken from the first space-separated word in the comment that
                     // contains "$". For example, "call $5.50 door" gives 5.50. A comment with no
-                    // "$" word has no tip, and a word such as "$5," fails to parse.
-                    List<string> comments = rawComment.Split(new string[]{ " " }, StringSplitOptions.None).ToList();
+                    // "$" word, or whose "$" word is no number (such as "$"), has no tip.
+                    List<string> comments = (rawComment ?? string.Empty).Split(new string[]{ " " }, StringSplitOptions.None).ToList();
                     var index = comments.IndexOf(comments.FirstOrDefault(r => r.Contains("$")));
                     Tip tip = null;
-                    if (index >= 0) {
-                        decimal sumTips = decimal.Parse(comments[index].Replace("$", ""), CultureInfo.InvariantCulture);                    
+                    if (index >= 0 && decimal.TryParse(comments[index].Replace("$", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal sumTips)) {
                         // Marks the tip word so that later runs, and the check in
                         // HandlerDeliveryOrderUpdate, can tell the tip has already been handled.
                         comments[index]+= " add on Delivery";
@@ -264,7 +263,7 @@ namespace LormeDor.Front.Plugin.Delivery {
 			var orderB = PluginContext.Operations.GetOrderById(order.Id);
 			var tipItem = orderB
 				.Payments
-				.FirstOrDefault(rce => rce.Id == tips.TipTypeId);
+				.FirstOrDefault(rce => rce.Type.Id == tips.TipTypeId);
 			if (tipItem != null) {
 				return;
 			}

@@ -138,11 +138,12 @@ public sealed class PluginTests : IDisposable
     [Fact]
     public void CommentWithoutTipGetsTheRouteTextAndNoDonation()
     {
-        var order = Add("DELIVERY", 30, At("North Road", "5"));
+        var order = Add("DELIVERY", 30, At("North Road", "5") + ", comment: 'ring twice $ please'");
 
-        Assert.Equal(order.Client.Comment + " ring twice", order.Comment);
+        Assert.Equal(order.Client.Comment + " ring twice $ please", order.Comment);
         Assert.StartsWith("Distance ", order.Comment);
         Assert.Empty(order.Donations);
+        Assert.Equal(order.Client.Comment, Add("DELIVERY", 30, At("North Road", "5") + ", comment: null").Comment);
     }
 
     [Fact]
