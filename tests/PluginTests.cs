@@ -2,9 +2,11 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using InMemoryFront;
 using LormeDor.Front.Plugin.Delivery;
 using LormeDor.Front.Plugin.Delivery.GoogleMaps;
+using LormeDor.Front.Plugin.Delivery.Handlers;
 using LormeDor.Front.Plugin.Delivery.Properties;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -163,6 +165,21 @@ public sealed class PluginTests : IDisposable
         order.Donations.Add(new PaymentItem { Id = Settings.Default.TipTypeId, Sum = 5.50m });
 
         Assert.Empty(Handle(order).Donations);
+    }
+
+    [Fact]
+    public void OtherVersionAddsTheTipOnceAndMarksItBesideRouteTextAlreadyWritten()
+    {
+        _plugin.Dispose();
+        using (new DeliveryHandler())
+        {
+            var order = Order("DELIVERY", 30, At("Nowhere Lane", "1") + ", comment: \"Couldn't find the address ring twice $5.50 please\"");
+            _front.AddOrder(order);
+
+            Assert.True(Task.Run(_front.WaitUntilIdle).Wait(TimeSpan.FromMinutes(1)), "The tip was added again on every update.");
+            Assert.Equal("Couldn't find the address ring twice add on Delivery please", order.Comment);
+            Assert.Equal(5.50m, Assert.Single(order.Donations).Sum);
+        }
     }
 
     [Fact]

@@ -13,6 +13,7 @@ using Resto.Front.Api.Editors;
 using Resto.Front.Api.Exceptions;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
@@ -142,7 +143,7 @@ namespace LormeDor.Front.Plugin.Delivery.Handlers
             currentOrder = PluginContext.Operations.GetDeliveryOrderById(currentOrder.Id);
             foreach (var item in currentOrder.Items.OfType<IOrderCookingItem>().Where(product => product.Status == OrderItemStatus.Added))
             {
-                var productName = currentOrder.Items.OfType<IOrderProductItem>().FirstOrDefault(product => product.Id == item.Id).Product.Name;
+                var productName = currentOrder.Items.OfType<IOrderProductItem>().FirstOrDefault(product => product.Id == item.Id)?.Product.Name;
                 PluginContext.Log.Info("Trying to add a comment to the cookingItem '" + productName + "'");
                 var comment = string.Empty;
                 if (item.Comment != null) comment = item.Comment.Comment;
@@ -157,13 +158,13 @@ namespace LormeDor.Front.Plugin.Delivery.Handlers
 
         private bool TryAddTips(IEditSession editSession, IDeliveryOrder currentOrder, string text, string rawComment, bool isNeedTosubmit)
         {
-            var cd = PluginContext.Operations.AuthenticateByPin("<pin>");
+            var cd = PluginContext.Operations.GetCredentials();
             var commentBits = (rawComment ?? string.Empty).Split(new string[]{" "}, StringSplitOptions.None).ToList();
             var tipBit = commentBits.FirstOrDefault(r => r.Contains("$"));
             Tip tips = null;
             if (tipBit != null)
             {
-                var sum = decimal.Parse(tipBit.Replace("$", "").Replace(".", ","));
+                decimal.TryParse(tipBit.Replace("$", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out var sum);
                 if (sum > 0)
                 {
                     var index = commentBits.IndexOf(tipBit);
@@ -180,9 +181,9 @@ namespace LormeDor.Front.Plugin.Delivery.Handlers
             PluginContext.Log.Info("rawComment: "+ rawComment);
             PluginContext.Log.Info("Comment to delivery: " + text);
             currentOrder = PluginContext.Operations.GetDeliveryOrderById(currentOrder.Id);
-            if (!rawComment.Contains(text))
+            if (!rawComment.Contains(text) || tips != null)
             {
-                editSession.ChangeDeliveryComment(string.IsNullOrEmpty(rawComment) ? text : text + " " + rawComment, currentOrder);
+                editSession.ChangeDeliveryComment(string.IsNullOrEmpty(rawComment) ? text : rawComment.Contains(text) ? rawComment : text + " " + rawComment, currentOrder);
                 editSession.ChangeClientComment(string.IsNullOrEmpty(rawComment) ? text : text, currentOrder.Client);
                 isNeedTosubmit = true;
                 PluginContext.Log.Info("ChangeDeliveryComment success!");
@@ -230,8 +231,8 @@ namespace LormeDor.Front.Plugin.Delivery.Handlers
             var googleMapsCoordinatesAdress = gClient.GetCoordinates(adressFroRequest);
             PluginContext.Log.Info($"Line 223");
             var cafeLocalization = new GoogleMapsCoordinates(Settings.Default.CafeLatitude,Settings.Default.CafeLongitude);
-            var adressLocalization = new GoogleMapsCoordinates(googleMapsCoordinatesAdress.Lat, googleMapsCoordinatesAdress.Lng);
-            if (!gClient.TryGetDirectionsInfo(cafeLocalization, adressLocalization, out var directions))
+            var adressLocalization = googleMapsCoordinatesAdress == null ? null : new GoogleMapsCoordinates(googleMapsCoordinatesAdress.Lat, googleMapsCoordinatesAdress.Lng);
+            if (adressLocalization == null || !gClient.TryGetDirectionsInfo(cafeLocalization, adressLocalization, out var directions))
                 directions = "Couldn't find the address";
             return directions;
         }
