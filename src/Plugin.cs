@@ -158,7 +158,7 @@ namespace LormeDor.Front.Plugin.Delivery {
                     currentOrder = PluginContext.Operations.GetDeliveryOrderById(currentOrder.Id);
                 }
 
-                GoogleMapsAipClient googleMapsAipClient = new GoogleMapsAipClient(SettingsDelivery.Default.GoogleMapsApiKey, SettingsDelivery.Default.GoogleMapsURI);
+                GoogleMapsApiClient googleMapsApiClient = new GoogleMapsApiClient(SettingsDelivery.Default.GoogleMapsApiKey, SettingsDelivery.Default.GoogleMapsURI);
 
                 IAddress deliveryAddress = currentOrder.Address;
                 string addressLine = "";
@@ -188,7 +188,7 @@ namespace LormeDor.Front.Plugin.Delivery {
                 if (!string.IsNullOrEmpty(addressLine) && SettingsDelivery.Default.CafeLatitude != 0 && SettingsDelivery.Default.CafeLongitude != 0)
                 {
                     string costOrder = "";
-                    Location homeStayLocation = googleMapsAipClient.GetCoordinates(addressLine);
+                    Location homeStayLocation = googleMapsApiClient.GetCoordinates(addressLine);
 
                     if (homeStayLocation == null)
                     {
@@ -199,7 +199,7 @@ namespace LormeDor.Front.Plugin.Delivery {
                     GoogleMapsCoordinates customerHomeCoordinates = homeStayLocation == null ? null : new GoogleMapsCoordinates(homeStayLocation.Lat, homeStayLocation.Lng);
                     // Both failure paths end with the same text, which is then written into the
                     // comment the same way as a successful route result.
-                    if (customerHomeCoordinates == null || googleMapsAipClient.TryGetDirectionsInfo(cafeCoordinates, customerHomeCoordinates, out costOrder) == false)
+                    if (customerHomeCoordinates == null || googleMapsApiClient.TryGetDirectionsInfo(cafeCoordinates, customerHomeCoordinates, out costOrder) == false)
                     {
                         costOrder = "Couldn't find the address";
                     }

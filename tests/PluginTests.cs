@@ -185,7 +185,7 @@ public sealed class PluginTests : IDisposable
     [Fact]
     public void MapsClientFindsPointsAndRoutesAndHidesItsKeyInTheLog()
     {
-        var client = new GoogleMapsAipClient("secret key", MapsUri);
+        var client = new GoogleMapsApiClient("secret key", MapsUri);
         var cafe = new GoogleMapsCoordinates(10, 20);
 
         Assert.Null(client.GetCoordinates("Springfield + Nowhere Lane + 1"));
@@ -194,6 +194,6 @@ public sealed class PluginTests : IDisposable
         Assert.Matches(@"^Distance \d+\.\d km, \d+ mins; To south-west$", text);
         Assert.Contains($"URI: {MapsUri}geocode/json?key=***&address=", _console.ToString());
         Assert.DoesNotContain("secret", _console.ToString());
-        Assert.False(new GoogleMapsAipClient("key", "http://127.0.0.1:1/").TryGetDirectionsInfo(cafe, cafe, out _));
+        Assert.False(new GoogleMapsApiClient("key", "http://127.0.0.1:1/").TryGetDirectionsInfo(cafe, cafe, out _));
     }
 }

@@ -227,7 +227,7 @@ namespace LormeDor.Front.Plugin.Delivery.Handlers
 
         private string TryGetDirections(string adressFroRequest )
         {
-            var gClient = new GoogleMapsAipClient(Settings.Default.GoogleMapsApiKey,Settings.Default.GoogleMapsURI);
+            var gClient = new GoogleMapsApiClient(Settings.Default.GoogleMapsApiKey,Settings.Default.GoogleMapsURI);
             var googleMapsCoordinatesAdress = gClient.GetCoordinates(adressFroRequest);
             PluginContext.Log.Info($"Line 223");
             var cafeLocalization = new GoogleMapsCoordinates(Settings.Default.CafeLatitude,Settings.Default.CafeLongitude);

@@ -10,12 +10,12 @@ using Resto.Front.Api;
 
 namespace LormeDor.Front.Plugin.Delivery.GoogleMaps
 {
-    public class GoogleMapsAipClient
+    public class GoogleMapsApiClient
     {
         private readonly string _apiKey;
         private readonly string _googleMapsUri;
 
-        public GoogleMapsAipClient(string apiKey, string googleMapsUri)
+        public GoogleMapsApiClient(string apiKey, string googleMapsUri)
         {
             _apiKey = apiKey;
             _googleMapsUri = googleMapsUri;
