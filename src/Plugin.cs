@@ -29,21 +29,21 @@ namespace LormeDor.Front.Plugin.Delivery {
 	public sealed class Plugin : IFrontPlugin {
 		private readonly CompositeDisposable _subscriptions;
 		private Dictionary<Guid, DateTime> _ordersLastCallTime { get; set; }
-		private List<IEditSession> _notSubmitedEditSesson { get; set; }
+		private List<IEditSession> _notSubmittedEditSessions { get; set; }
 
 		public Plugin() {
-			_notSubmitedEditSesson = new List<IEditSession>();
+			_notSubmittedEditSessions = new List<IEditSession>();
 			_subscriptions = new CompositeDisposable();
 			_ordersLastCallTime = new Dictionary<Guid, DateTime>();
 			// Only creation and update events reach the handler; deletions and other event types
 			// are filtered out here.
-			var Sub1 = PluginContext.Notifications
+			var subscription = PluginContext.Notifications
 				.DeliveryOrderChanged
 				.Where(d => d.EventType == EntityEventType.Updated || d.EventType == EntityEventType.Created)
 				.Subscribe(HandlerDeliveryOrderUpdate);
 			// Kept so Dispose can end the subscription; without it the handler keeps running after
 			// the plugin is unloaded.
-			_subscriptions.Add(Sub1);
+			_subscriptions.Add(subscription);
 			PluginContext.Operations.AddNotificationMessage(ResourceDelivery.StartingMessage, "Plugin.Delivery");
 		}
 
@@ -99,7 +99,7 @@ namespace LormeDor.Front.Plugin.Delivery {
                 {
                     // First throws if no order type has this name, and the catch below then ends
                     // the whole method.
-                    IOrderType exactTimeOrder = PluginContext.Operations.GetOrderTypes().First(t => t.Name == $"{ResourceDelivery.ExactTimePickUp}");
+                    IOrderType exactTimeOrder = PluginContext.Operations.GetOrderTypes().First(t => t.Name == ResourceDelivery.ExactTimePickUp);
 
                     currentOrder = PluginContext.Operations.GetDeliveryOrderById(currentOrder.Id);
                     session.SetOrderType(exactTimeOrder, currentOrder);
@@ -112,7 +112,7 @@ namespace LormeDor.Front.Plugin.Delivery {
                 /// Set Type Order "Exact time delivery"
                 if (currentOrder.OrderType.Name == ResourceDelivery.Delivery && timeToDeliver.TotalMinutes >= SettingsDelivery.Default.TimeDeliveryByCourier)
                 {
-                    IOrderType exactTimeDelivery = PluginContext.Operations.GetOrderTypes().First(t => t.Name == $"{ResourceDelivery.ExactTimeDelivery}");
+                    IOrderType exactTimeDelivery = PluginContext.Operations.GetOrderTypes().First(t => t.Name == ResourceDelivery.ExactTimeDelivery);
 
                     currentOrder = PluginContext.Operations.GetDeliveryOrderById(currentOrder.Id);
 					// A fresh session is created because the earlier one has already been
@@ -187,21 +187,21 @@ namespace LormeDor.Front.Plugin.Delivery {
                 // equator or the prime meridian gets no route lookup.
                 if (!string.IsNullOrEmpty(addressLine) && SettingsDelivery.Default.CafeLatitude != 0 && SettingsDelivery.Default.CafeLongitude != 0)
                 {
-                    string costOrder = "";
-                    Location homeStayLocation = googleMapsApiClient.GetCoordinates(addressLine);
+                    string directions = "";
+                    Location customerHomeLocation = googleMapsApiClient.GetCoordinates(addressLine);
 
-                    if (homeStayLocation == null)
+                    if (customerHomeLocation == null)
                     {
-                        costOrder = "Couldn't find the address";
+                        directions = "Couldn't find the address";
                     }
                     PluginContext.Log.Info("Line 223");
                     GoogleMapsCoordinates cafeCoordinates = new GoogleMapsCoordinates(SettingsDelivery.Default.CafeLatitude, SettingsDelivery.Default.CafeLongitude);
-                    GoogleMapsCoordinates customerHomeCoordinates = homeStayLocation == null ? null : new GoogleMapsCoordinates(homeStayLocation.Lat, homeStayLocation.Lng);
+                    GoogleMapsCoordinates customerHomeCoordinates = customerHomeLocation == null ? null : new GoogleMapsCoordinates(customerHomeLocation.Lat, customerHomeLocation.Lng);
                     // Both failure paths end with the same text, which is then written into the
                     // comment the same way as a successful route result.
-                    if (customerHomeCoordinates == null || googleMapsApiClient.TryGetDirectionsInfo(cafeCoordinates, customerHomeCoordinates, out costOrder) == false)
+                    if (customerHomeCoordinates == null || googleMapsApiClient.TryGetDirectionsInfo(cafeCoordinates, customerHomeCoordinates, out directions) == false)
                     {
-                        costOrder = "Couldn't find the address";
+                        directions = "Couldn't find the address";
                     }
 
                     // The tip is taken from the first space-separated word in the comment that
@@ -225,17 +225,16 @@ namespace LormeDor.Front.Plugin.Delivery {
 					AddTipsToOrder(currentOrder, tip, cr);
 
 					PluginContext.Log.Info("rawComment: " + rawComment);
-                    PluginContext.Log.Info("Comment to delivery: " + costOrder);
+                    PluginContext.Log.Info("Comment to delivery: " + directions);
                     currentOrder = PluginContext.Operations.GetDeliveryOrderById(currentOrder.Id);
                     // Keeps the route text from being added a second time when this handler runs
                     // again on its own update.
-                    if (!rawComment.Contains(costOrder))
+                    if (!rawComment.Contains(directions))
                     {
                         session = PluginContext.Operations.CreateEditSession();
-                        session.ChangeDeliveryComment(String.IsNullOrEmpty(rawComment) ? costOrder : costOrder + " " + rawComment, currentOrder);
-                        // Both branches pass the same value, so the client comment is always
-                        // replaced with the route text alone.
-                        session.ChangeClientComment(String.IsNullOrEmpty(rawComment) ? costOrder : costOrder, currentOrder.Client);
+                        session.ChangeDeliveryComment(String.IsNullOrEmpty(rawComment) ? directions : directions + " " + rawComment, currentOrder);
+                        // The client comment is replaced with the route text alone.
+                        session.ChangeClientComment(directions, currentOrder.Client);
 						PluginContext.Operations.SubmitChanges(PluginContext.Operations.GetCredentials(), session);
                         PluginContext.Log.Info( "ChangeDeliveryComment success!");
                         

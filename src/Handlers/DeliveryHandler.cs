@@ -24,11 +24,11 @@ namespace LormeDor.Front.Plugin.Delivery.Handlers
     public class DeliveryHandler : IDisposable
     {
         private readonly CompositeDisposable _subscriptions;
-        List<IEditSession> _notSubmitedEditSesson { get; set; }
+        List<IEditSession> _notSubmittedEditSessions { get; set; }
 
         public DeliveryHandler()
         {
-            _notSubmitedEditSesson = new List<IEditSession>();
+            _notSubmittedEditSessions = new List<IEditSession>();
             var subscriptions = _subscriptions = new CompositeDisposable();
             subscriptions.Add(PluginContext.Notifications.DeliveryOrderChanged.Where(d => d.EventType == EntityEventType.Updated || d.EventType == EntityEventType.Created)
                 .Subscribe(HandlerDeliveryOrderUpdate));
@@ -79,7 +79,7 @@ namespace LormeDor.Front.Plugin.Delivery.Handlers
                 {
                     Thread.Sleep(5000);
                     if (TrySubmit(es) == false)
-                        _notSubmitedEditSesson.Add(es);
+                        _notSubmittedEditSessions.Add(es);
                 }
             }
             catch (ConstraintViolationException e)
