@@ -29,8 +29,8 @@ namespace LormeDor.Front.Plugin.Delivery.Handlers
         public DeliveryHandler()
         {
             _notSubmittedEditSessions = new List<IEditSession>();
-            var subscriptions = _subscriptions = new CompositeDisposable();
-            subscriptions.Add(PluginContext.Notifications.DeliveryOrderChanged.Where(d => d.EventType == EntityEventType.Updated || d.EventType == EntityEventType.Created)
+            _subscriptions = new CompositeDisposable();
+            _subscriptions.Add(PluginContext.Notifications.DeliveryOrderChanged.Where(d => d.EventType == EntityEventType.Updated || d.EventType == EntityEventType.Created)
                 .Subscribe(HandlerDeliveryOrderUpdate));
         }
 
@@ -55,9 +55,9 @@ namespace LormeDor.Front.Plugin.Delivery.Handlers
                 var es = PluginContext.Operations.CreateEditSession();
                 var t = currentOrder.ExpectedDeliverTime - DateTime.Now;
                 var isNeedTosubmit = false;
-                var currrentTypeName = currentOrder.OrderType.OrderServiceType == OrderServiceTypes.DeliveryByClient ? "\"PICK UP\"" : "\"DELIVERY\"";
+                var currentTypeName = currentOrder.OrderType.OrderServiceType == OrderServiceTypes.DeliveryByClient ? "\"PICK UP\"" : "\"DELIVERY\"";
                 PluginContext.Log.Info($"CurrentOrder number: {currentOrder.Number}");
-                PluginContext.Log.Info($"OrderType of current order: {currrentTypeName}");
+                PluginContext.Log.Info($"OrderType of current order: {currentTypeName}");
                 bool isChangedType;
                 isNeedTosubmit = TryUpdateOrderType(es, currentOrder,  t, isNeedTosubmit, out isChangedType);
                 currentOrder = PluginContext.Operations.GetDeliveryOrderById(currentOrder.Id);
@@ -66,12 +66,12 @@ namespace LormeDor.Front.Plugin.Delivery.Handlers
                     isNeedTosubmit = TryUpdateCommentsCookingItems(es, currentOrder, isNeedTosubmit);
                     currentOrder = PluginContext.Operations.GetDeliveryOrderById(currentOrder.Id);
                 }
-                var adressFroRequest = GetFullAddress(currentOrder.Address);
-                if (!string.IsNullOrEmpty(adressFroRequest) && 
+                var addressForRequest = GetFullAddress(currentOrder.Address);
+                if (!string.IsNullOrEmpty(addressForRequest) && 
                     Settings.Default.CafeLatitude != 0 &&
                     Settings.Default.CafeLongitude != 0 )
                 { 
-                    var directions = TryGetDirections(adressFroRequest);
+                    var directions = TryGetDirections(addressForRequest);
                     isNeedTosubmit = TryAddTips(es, currentOrder, directions, currentOrder.Comment, isNeedTosubmit);
                     currentOrder = PluginContext.Operations.GetDeliveryOrderById(currentOrder.Id);
                 }                                                       
@@ -184,7 +184,7 @@ namespace LormeDor.Front.Plugin.Delivery.Handlers
             if (!rawComment.Contains(text) || tips != null)
             {
                 editSession.ChangeDeliveryComment(string.IsNullOrEmpty(rawComment) ? text : rawComment.Contains(text) ? rawComment : text + " " + rawComment, currentOrder);
-                editSession.ChangeClientComment(string.IsNullOrEmpty(rawComment) ? text : text, currentOrder.Client);
+                editSession.ChangeClientComment(text, currentOrder.Client);
                 isNeedTosubmit = true;
                 PluginContext.Log.Info("ChangeDeliveryComment success!");
             }
@@ -198,41 +198,41 @@ namespace LormeDor.Front.Plugin.Delivery.Handlers
             var donationTypes = PluginContext.Operations.GetDonationTypesCompatibleWith(order);
             var donation = donationTypes.FirstOrDefault(dt => dt.PaymentTypes.Any(pt => pt.Id == tips.TipTypeId));
             var paymentType = donation.PaymentTypes.FirstOrDefault(pt => pt.Id == tips.TipTypeId);
-            var donationpl = PluginContext.Operations.AddDonation(credentials, order, donation, paymentType, null, true, tips.Sum);
+            PluginContext.Operations.AddDonation(credentials, order, donation, paymentType, null, true, tips.Sum);
             PluginContext.Log.Info($"Tip '{tips.Sum}' added. Order '{order.Number}' id '{order.Id}'");
         }
 
         private static string GetFullAddress(IAddress iikoAdress)
         {
-            var adressFroRequest = string.Empty;
+            var addressForRequest = string.Empty;
             if (iikoAdress != null)
             {
                 if (iikoAdress.Street?.City?.Name != null)
                 {
-                    adressFroRequest += iikoAdress.Street.City.Name;
+                    addressForRequest += iikoAdress.Street.City.Name;
                     if (iikoAdress != null && iikoAdress.Street?.Name != null)
                     {
-                        adressFroRequest += " + " + iikoAdress.Street.Name;
+                        addressForRequest += " + " + iikoAdress.Street.Name;
                         if (iikoAdress != null && iikoAdress.House != null)
                         {
-                            adressFroRequest += " + " + iikoAdress.House;
+                            addressForRequest += " + " + iikoAdress.House;
                             if (iikoAdress != null && iikoAdress.Building != null)
-                                adressFroRequest += " + " + iikoAdress.Building;
+                                addressForRequest += " + " + iikoAdress.Building;
                         }
                     }
                 }
             }
-            return adressFroRequest;
+            return addressForRequest;
         }
 
-        private string TryGetDirections(string adressFroRequest )
+        private string TryGetDirections(string addressForRequest )
         {
             var gClient = new GoogleMapsApiClient(Settings.Default.GoogleMapsApiKey,Settings.Default.GoogleMapsURI);
-            var googleMapsCoordinatesAdress = gClient.GetCoordinates(adressFroRequest);
-            PluginContext.Log.Info($"Line 223");
-            var cafeLocalization = new GoogleMapsCoordinates(Settings.Default.CafeLatitude,Settings.Default.CafeLongitude);
-            var adressLocalization = googleMapsCoordinatesAdress == null ? null : new GoogleMapsCoordinates(googleMapsCoordinatesAdress.Lat, googleMapsCoordinatesAdress.Lng);
-            if (adressLocalization == null || !gClient.TryGetDirectionsInfo(cafeLocalization, adressLocalization, out var directions))
+            var addressLocation = gClient.GetCoordinates(addressForRequest);
+            PluginContext.Log.Info("Line 223");
+            var cafeCoordinates = new GoogleMapsCoordinates(Settings.Default.CafeLatitude,Settings.Default.CafeLongitude);
+            var addressCoordinates = addressLocation == null ? null : new GoogleMapsCoordinates(addressLocation.Lat, addressLocation.Lng);
+            if (addressCoordinates == null || !gClient.TryGetDirectionsInfo(cafeCoordinates, addressCoordinates, out var directions))
                 directions = "Couldn't find the address";
             return directions;
         }
