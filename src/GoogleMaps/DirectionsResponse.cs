@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using Resto.Front.Api;
-using Resto.Front.Api.Editors;
 
 namespace LormeDor.Front.Plugin.Delivery.GoogleMaps
 {
